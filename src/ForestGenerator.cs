@@ -41,6 +41,46 @@ public class ForestGenerator : MonoBehaviour
     public GameObject[] TreePrefabs => treePrefabs;
     public GameObject[] GrassPrefabs => grassPrefabs;
 
+    private void Start() => Generate();
+
+    /// <summary>
+    /// Places up to treeCount trees, then up to grassCount tufts, under the two roots. A sample
+    /// that misses the ground or breaks a rule is skipped, not retried, and every choice comes from
+    /// one generator seeded with <see cref="seed"/>, so the same seed gives the same forest.
+    /// </summary>
+    private void Generate()
+    {
+        var random = new System.Random(seed);
+        var treesRoot = new GameObject(TreesRootName).transform;
+        treesRoot.SetParent(transform, false);
+        var grassRoot = new GameObject(GrassRootName).transform;
+        grassRoot.SetParent(transform, false);
+        var trunks = new List<Vector3>();
+        for (int i = 0; i < treeCount; i++)
+        {
+            // Other colliders must be half the trunk spacing away: 1.75 m with the default 3.5 m.
+            if (!TryGetGroundPoint(random, out var point) || IsInClearing(point)
+                || IsTooClose(point, trunks, minTreeSpacing) || HasObstacle(point, minTreeSpacing * 0.5f)) continue;
+            var prefab = Pick(treePrefabs, random);
+            if (prefab == null) continue;
+            // Euler turns Z, then X, then Y, so the tilt is applied before the random heading.
+            var tree = Instantiate(prefab, point, Quaternion.Euler(Range(random, -maxTreeTilt, maxTreeTilt),
+                Range(random, 0f, 360f), Range(random, -maxTreeTilt, maxTreeTilt)));
+            tree.transform.SetParent(treesRoot, true);
+            tree.transform.localScale *= Range(random, treeScale.x, treeScale.y);
+            trunks.Add(point);
+        }
+        for (int i = 0; i < grassCount; i++)
+        {
+            if (!TryGetGroundPoint(random, out var point)) continue;
+            var prefab = Pick(grassPrefabs, random);
+            if (prefab == null) continue;
+            var tuft = Instantiate(prefab, point, Quaternion.Euler(0f, Range(random, 0f, 360f), 0f));
+            tuft.transform.SetParent(grassRoot, true);
+            tuft.transform.localScale *= Range(random, grassScale.x, grassScale.y);
+        }
+    }
+
     private bool TryGetGroundPoint(System.Random random, out Vector3 point)
     {
         var center = transform.position;
