@@ -49,6 +49,11 @@ namespace UnityEngine
             InputState.ReleaseAll();
             Log.Clear();
             QuitCalled = false;
+            // A new play session starts from the engine's defaults.
+            AudioListener.pause = false;
+            AudioListener.volume = 1f;
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
             PlayerPrefs.Load();
             Engine.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
