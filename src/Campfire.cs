@@ -114,6 +114,8 @@ public class Campfire : MonoBehaviour
     MaterialPropertyBlock farGlowBlock;
     static readonly int ColorId = Shader.PropertyToID("_Color");
     Light fireLight;
+    // Everything Awake built, so a stripped campfire takes it along (see OnDestroy).
+    readonly List<GameObject> parts = new List<GameObject>();
     Vector3 lightBasePosition;
     float noiseOffset;
 
@@ -185,6 +187,15 @@ public class Campfire : MonoBehaviour
     /// </summary>
     void OnEnable() => active.Add(this);
     void OnDisable() => active.Remove(this);
+
+    /// <summary>
+    /// StartCampfire and Firepit strip the Campfire off their copy of the logs prefab after its
+    /// Awake has already built a full fire; removing the component removes that fire too.
+    /// </summary>
+    void OnDestroy()
+    {
+        foreach (var part in parts) if (part != null) Destroy(part);
+    }
 
     void Start()
     {
@@ -276,6 +287,7 @@ public class Campfire : MonoBehaviour
     {
         var go = new GameObject("FarGlow");
         go.transform.SetParent(transform, false);
+        parts.Add(go);
         farGlowQuad = go.transform;
         go.AddComponent<MeshFilter>().sharedMesh = QuadMesh();
         farGlowRenderer = go.AddComponent<MeshRenderer>();
@@ -419,6 +431,7 @@ public class Campfire : MonoBehaviour
     {
         var go = new GameObject("FireLight");
         go.transform.SetParent(transform, false);
+        parts.Add(go);
         lightBasePosition = Vector3.up * (flameHeight + 0.8f * size);
         go.transform.localPosition = lightBasePosition;
         fireLight = go.AddComponent<Light>();
@@ -433,6 +446,7 @@ public class Campfire : MonoBehaviour
     {
         var go = new GameObject(objectName);
         go.transform.SetParent(transform, false);
+        parts.Add(go);
         go.transform.localPosition = localPosition;
         var ps = go.AddComponent<ParticleSystem>();
         // The new system starts playing at once; it is stopped and cleared so the module settings

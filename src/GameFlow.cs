@@ -854,8 +854,8 @@ public class GameFlow : MonoBehaviour
     {
         // This is true for exactly one frame. The previous frame's timer was below the time and
         // this one is at or past it. SetStage resets the timer to 0, so the first frame of a stage
-        // can trigger Crossed(0).
-        return stageTimer >= time && stageTimer - Time.deltaTime < time;
+        // (the timer is one frame then) also triggers Crossed(0).
+        return stageTimer >= time && (stageTimer - Time.deltaTime < time || stageTimer <= Time.deltaTime);
     }
 
     private AudioSource CreateSource(bool loop)

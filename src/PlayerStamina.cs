@@ -138,6 +138,7 @@ public class PlayerStamina : MonoBehaviour
         group = holder.AddComponent<CanvasGroup>();
         // Starts hidden; UpdateBar fades it in as soon as Fill drops.
         group.alpha = 0f;
+        fullFor = hideWhenFullAfter;
         group.interactable = false;
         group.blocksRaycasts = false;
 

@@ -26,6 +26,8 @@ public class TorchVisual : MonoBehaviour
             flame.transform.localScale = Vector3.one * flameScale;
             // The player's own light is the torch's cone: use the prefab as flame visuals and sound only.
             foreach (Light childLight in flame.GetComponentsInChildren<Light>(true)) { childLight.enabled = false; }
+            // Nor is the flame a fire that lights or tops up the torch it burns on.
+            foreach (Campfire fire in flame.GetComponentsInChildren<Campfire>(true)) { fire.CanLightTorch = false; }
             // Particles follow the scale of the whole hierarchy, so the flame matches the torch's size.
             foreach (ParticleSystem particles in flame.GetComponentsInChildren<ParticleSystem>(true))
             {

@@ -35,8 +35,10 @@ namespace UnityEngine
         /// <summary>Adds a scene to the build list; its index is the order of registration.</summary>
         public static void RegisterScene(string name, Action build)
         {
-            Engine.Scenes.RemoveAll(s => s.Name == name);
-            Engine.Scenes.Add(new Engine.SceneEntry { Name = name, BuildIndex = Engine.Scenes.Count, Build = build });
+            // Registering a scene again keeps its place (and build index) in the list.
+            var known = Engine.Scenes.Find(s => s.Name == name);
+            if (known != null) known.Build = build;
+            else Engine.Scenes.Add(new Engine.SceneEntry { Name = name, BuildIndex = Engine.Scenes.Count, Build = build });
         }
 
         /// <summary>Starts play in the given scene: the world is cleared, the load-time initializers
@@ -54,6 +56,8 @@ namespace UnityEngine
             AudioListener.volume = 1f;
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
+            // Each session draws the same random numbers, so a run can be repeated.
+            Random.InitState(0);
             PlayerPrefs.Load();
             Engine.RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration);
             Engine.RunInitializers(RuntimeInitializeLoadType.BeforeSceneLoad);
@@ -90,9 +94,16 @@ namespace UnityEngine
         /// <summary>Holds the key for one frame, then lets it go.</summary>
         public static void Press(string key)
         {
-            Hold(key);
+            var control = Key(key);
+            // A key still seen down (pressed the frame before) must be seen up before it goes down again.
+            if (control.wasHeld)
+            {
+                control.held = false;
+                Engine.Frame();
+            }
+            control.held = true;
             Engine.Frame();
-            Release(key);
+            control.held = false;
         }
 
         /// <summary>Moves the mouse by (dx, dy) pixels over one frame.</summary>

@@ -297,6 +297,41 @@ namespace UnityEngine
             hit = new RaycastHit { m_Collider = this, point = ray.GetPoint(best), normal = n, distance = best };
             return true;
         }
+
+        // Whether a world-space sphere touches one of the triangles (a mesh without any: its bounds did).
+        internal bool TouchesSphere(Vector3 center, float radius)
+        {
+            var tris = sharedMesh.TriangleData;
+            var verts = sharedMesh.VertexData;
+            if (tris.Length < 3 || verts.Length == 0) return true;
+            var t = transform;
+            for (int i = 0; i + 2 < tris.Length; i += 3)
+            {
+                var p = ClosestOnTriangle(center, t.TransformPoint(verts[tris[i]]), t.TransformPoint(verts[tris[i + 1]]), t.TransformPoint(verts[tris[i + 2]]));
+                if ((p - center).sqrMagnitude <= radius * radius) return true;
+            }
+            return false;
+        }
+
+        // The triangle's point nearest to p (Ericson, Real-Time Collision Detection, 5.1.5).
+        private static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
+        {
+            Vector3 ab = b - a, ac = c - a, ap = p - a, bp = p - b, cp = p - c;
+            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
+            if (d1 <= 0f && d2 <= 0f) return a;
+            float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
+            if (d3 >= 0f && d4 <= d3) return b;
+            float vc = d1 * d4 - d3 * d2;
+            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
+            float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
+            if (d6 >= 0f && d5 <= d6) return c;
+            float vb = d5 * d2 - d1 * d6;
+            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
+            float va = d3 * d6 - d5 * d4;
+            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
+            float denom = 1f / (va + vb + vc);
+            return a + ab * (vb * denom) + ac * (vc * denom);
+        }
     }
 
     public static class Physics
@@ -336,7 +371,7 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        // Colliders whose world bounds reach into the sphere.
+        // Colliders whose world bounds reach into the sphere (a MeshCollider's triangles, as in Unity).
         public static Collider[] OverlapSphere(Vector3 position, float radius)
         {
             var found = new List<Collider>();
@@ -351,7 +386,7 @@ namespace UnityEngine
                 float dx = Math.Max(Math.Max(lo.x - position.x, 0f), position.x - hi.x);
                 float dy = Math.Max(Math.Max(lo.y - position.y, 0f), position.y - hi.y);
                 float dz = Math.Max(Math.Max(lo.z - position.z, 0f), position.z - hi.z);
-                if (dx * dx + dy * dy + dz * dz <= r2) found.Add(c);
+                if (dx * dx + dy * dy + dz * dz <= r2 && (!(c is MeshCollider mesh) || mesh.TouchesSphere(position, radius))) found.Add(c);
             }
             return found.ToArray();
         }
