@@ -83,7 +83,6 @@ namespace UnityEngine
         public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
 
         public void SetInteger(int id, int value) => ints[id] = value;
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
 
         public void SetFloat(int id, float value)
         {
@@ -253,7 +252,6 @@ namespace UnityEngine.Animations
 
         public double GetTime() => PlayableData.Check(data).time;
         public void SetTime(double value) => PlayableData.Check(data).time = value;
-        public double GetSpeed() => PlayableData.Check(data).speed;
         public void SetSpeed(double value) => PlayableData.Check(data).speed = value;
         public void SetApplyFootIK(bool value) => PlayableData.Check(data).applyFootIK = value;
     }

@@ -151,8 +151,8 @@ namespace UnityEngine
             foreach (var go in Find(name))
             {
                 var t = go.transform;
-                text.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}, position {2}, rotation {3}",
-                    go.name, go.activeInHierarchy ? "active" : "inactive", t.position, Format(t.eulerAngles)));
+                text.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}, position {2}, rotation {3}, {4} children",
+                    go.name, go.activeInHierarchy ? "active" : "inactive", t.position, Format(t.eulerAngles), t.childCount));
                 foreach (var c in go.components)
                 {
                     if (c is Transform || c.destroyed) continue;

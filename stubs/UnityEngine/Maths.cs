@@ -332,7 +332,6 @@ namespace UnityEngine
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Abs(float f) => Math.Abs(f);
@@ -349,7 +348,6 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
         public static float Floor(float f) => MathF.Floor(f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         // Halves round to the even number, as Unity.
         public static float Round(float f) => MathF.Round(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f);
@@ -395,7 +393,6 @@ namespace UnityEngine
             return delta;
         }
 
-        public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
 
         // Classic 2D gradient (Perlin) noise, remapped from about -1..1 to 0..1 and clamped. Deterministic.
         public static float PerlinNoise(float x, float y)
@@ -455,16 +452,6 @@ namespace UnityEngine
         public static int Range(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
 
-        // Uniform point inside the unit circle.
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                double angle = rng.NextDouble() * 2 * Math.PI;
-                double r = Math.Sqrt(rng.NextDouble());
-                return new Vector2((float)(r * Math.Cos(angle)), (float)(r * Math.Sin(angle)));
-            }
-        }
     }
 
     public struct Bounds
@@ -499,6 +486,8 @@ namespace UnityEngine
         }
 
         // Inside or on the surface.
+        public override string ToString() => $"Center: {center}, Extents: {extents}";
+
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;
@@ -506,31 +495,6 @@ namespace UnityEngine
                 && point.z >= lo.z && point.z <= hi.z;
         }
 
-        // Slab test. distance: along the ray to where it enters the box (0 when the origin is inside).
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            Vector3 o = ray.origin, d = ray.direction, lo = min, hi = max;
-            double tNear = double.NegativeInfinity, tFar = double.PositiveInfinity;
-            for (int i = 0; i < 3; i++)
-            {
-                double oi = i == 0 ? o.x : i == 1 ? o.y : o.z;
-                double di = i == 0 ? d.x : i == 1 ? d.y : d.z;
-                double loi = i == 0 ? lo.x : i == 1 ? lo.y : lo.z;
-                double hii = i == 0 ? hi.x : i == 1 ? hi.y : hi.z;
-                if (Math.Abs(di) < 1e-12)
-                {
-                    if (oi < loi || oi > hii) { distance = 0f; return false; }
-                    continue;
-                }
-                double t1 = (loi - oi) / di, t2 = (hii - oi) / di;
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > tNear) tNear = t1;
-                if (t2 < tFar) tFar = t2;
-            }
-            if (tFar < tNear || tFar < 0) { distance = 0f; return false; }
-            distance = (float)Math.Max(tNear, 0.0);
-            return true;
-        }
     }
 
     public struct Ray

@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public virtual string name { get => objectName; set => objectName = value; }
 
-        public int GetInstanceID() => id;
 
         // A destroyed object compares equal to null, as in Unity.
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -200,12 +199,10 @@ namespace UnityEngine
         [NonSerialized] internal bool started;
         [NonSerialized] internal Engine.Messages messages;
 
-        public bool didAwake => awoken;
         public bool didStart => started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
     }
 
     /// <summary>Position, rotation and scale, composed through the hierarchy.</summary>
@@ -273,8 +270,6 @@ namespace UnityEngine
 
         private static float Divide(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void Rotate(Vector3 eulers) => localRot = localRot * Quaternion.Euler(eulers);
 
@@ -284,7 +279,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position, Vector3.up);
 
         public bool IsChildOf(Transform other)
         {

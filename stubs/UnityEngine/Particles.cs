@@ -157,7 +157,6 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
 
             public float constant { get => max; set => max = value; }
-            public float constantMin { get => min; set => min = value; }
             public float constantMax { get => max; set => max = value; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);

@@ -26,7 +26,6 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public bool freezeRotation { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
 
         private static void Step()
         {

@@ -20,8 +20,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float time => (float)now;
         public static float unscaledTime => (float)unscaledNow;
-        public static float realtimeSinceStartup => (float)unscaledNow;
-        public static float fixedTime => (float)fixedNow;
         public static float timeSinceLevelLoad => (float)(now - levelStart);
         public static int frameCount { get; private set; }
         public static float timeScale
@@ -129,19 +127,15 @@ namespace UnityEngine
             File.WriteAllLines(FilePath, lines);
         }
 
-        public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
 
         public static void SetFloat(string key, float value) => values[key] = value.ToString("R", CultureInfo.InvariantCulture);
         public static void SetInt(string key, int value) => values[key] = value.ToString(CultureInfo.InvariantCulture);
-        public static void SetString(string key, string value) => values[key] = value;
 
         public static float GetFloat(string key, float defaultValue)
             => values.TryGetValue(key, out var v) && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : defaultValue;
         public static int GetInt(string key, int defaultValue)
             => values.TryGetValue(key, out var v) && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : defaultValue;
-        public static string GetString(string key, string defaultValue) => values.TryGetValue(key, out var v) ? v : defaultValue;
     }
 }
 
