@@ -1,7 +1,8 @@
-// The stand-in's own host part (not Unity's API): what the Unity editor or player does around the
-// game's scripts. It registers scenes in build order, starts play, runs frames, holds keys, moves
-// the mouse, keeps prefab assets out of the scene and describes objects. Its UI part (clicking by
-// label, what the screen shows) is in HostUI.cs.
+// Part of the plain stand-in for Unity, written from the game's calls: its own host part (not
+// Unity's API), what the Unity editor or player does around the game's scripts. It registers scenes
+// in build order, starts play, runs frames, holds keys, moves the mouse, keeps prefab assets out of
+// the scene and describes objects. Its UI part (clicking by label, what the screen shows) is in
+// HostUI.cs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
