@@ -63,9 +63,6 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public bool ignoreListenerPause { get; set; }
 
-        // What PlayOneShot was asked to play, in order, with its volume scale, so tests can see it.
-        [NonSerialized] internal readonly List<AudioClip> oneShots = new List<AudioClip>();
-        [NonSerialized] internal readonly List<float> oneShotVolumes = new List<float>();
         // Seconds left of each one-shot still sounding.
         [NonSerialized] private readonly List<float> oneShotsLeft = new List<float>();
 
@@ -136,8 +133,6 @@ namespace UnityEngine
                 Debug.LogError("PlayOneShot was called with a null AudioClip.");
                 return;
             }
-            oneShots.Add(clip);
-            oneShotVolumes.Add(volumeScale);
             if (clip.length > 0f) oneShotsLeft.Add(clip.length);
         }
 

@@ -161,13 +161,13 @@ namespace UnityEngine
             if (!s.isActiveAndEnabled || !s.interactable) return false;
             for (var t = s.transform; t != null; t = t.parent)
                 foreach (var group in t.GetComponents<CanvasGroup>())
-                    if (group.enabled && (!group.interactable || !group.blocksRaycasts)) return false;
+                    if (group.enabled && !group.interactable) return false;
             var canvas = s.GetComponentInParent<Canvas>();
             if (canvas == null || !CanvasesEnabled(s.transform)) return false;
             var raycaster = canvas.GetComponent<GraphicRaycaster>();
             if (raycaster == null || !raycaster.enabled) return false;
             // The ray hits a graphic and the click goes up to the control: something on or under it
-            // must be a raycast target.
+            // must be a raycast target under no group that lets rays through.
             return s.GetComponentsInChildren<Graphic>().Any(g => g.enabled && g.raycastTarget && BlocksRaycasts(g.transform));
         }
 

@@ -40,8 +40,6 @@ namespace UnityEngine
         internal float noiseFrequency = 0.5f;
         internal MinMaxCurve noiseStrength = 1f;
         internal bool playing;
-        // How the last Stop asked to stop (null if never stopped), for tests.
-        internal ParticleSystemStopBehavior? lastStop;
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
@@ -71,11 +69,7 @@ namespace UnityEngine
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             var systems = withChildren ? go.GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-            foreach (var ps in systems)
-            {
-                ps.playing = false;
-                ps.lastStop = stopBehavior;
-            }
+            foreach (var ps in systems) ps.playing = false;
         }
 
         public struct MainModule
