@@ -30,6 +30,8 @@ public static class Inspector
         var found = Host.Components(type);
         if (found.Count == 0) throw new ArgumentException($"The scene has no {type.Name}.");
         Set(found[0], path.Substring(dot + 1), value);
+        // The editor calls OnValidate after each inspector edit, and scripts apply their settings there.
+        found[0].GetType().GetMethod("OnValidate", Fields)?.Invoke(found[0], null);
     }
 
     /// <summary>Sets a field path on an object; a text value is parsed to the field's type.</summary>

@@ -73,6 +73,11 @@ public static class Scenes
         var head = new GameObject("Head").transform;
         head.SetParent(player.transform, false);
         head.localPosition = new Vector3(0f, 1.6f, 0f);
+        // The character model: a body with an Animator and no controller, which CharacterAnimation
+        // fills in from Resources.
+        var body = new GameObject("Body");
+        body.transform.SetParent(player.transform, false);
+        body.AddComponent<Animator>();
         var movement = player.AddComponent<PlayerMovement>();
         Inspector.Set(movement, "cameraPivot", head);
         Inspector.Set(player.AddComponent<HeadBob>(), "head", head);
@@ -107,6 +112,7 @@ public static class Scenes
         Inspector.Set(flow, "chaserVoice.lines.0.clip", Placeholders.Clip("growl"));
         Inspector.Set(flow, "chaserVoice.lines.1.clip", Placeholders.Clip("snarl"));
         Inspector.Set(flow, "stage3Interceptor.warnSound", Placeholders.Clip("roar"));
+        Inspector.Set(flow.gameObject.AddComponent<GameOverScreen>(), "caughtSound", Placeholders.Clip("caught"));
 
         Inspector.Set(new GameObject("BackgroundMusic").AddComponent<BackgroundMusic>(), "clip", Placeholders.Clip("nature sounds"));
         new GameObject("PauseMenu").AddComponent<PauseMenu>();
@@ -119,7 +125,8 @@ public static class Scenes
 /// <summary>
 /// Placeholders for the art the scenes reference, which is not here: silent clips of fitting
 /// length, blank prefabs (the campfire keeps its Campfire component, the monsters a body with an
-/// Animator and no controller) and blank animation clips. Made once, as assets outside the scene.
+/// Animator and no controller), blank animation clips and the player's locomotion controller under
+/// Resources. Made once, as assets outside the scene.
 /// </summary>
 public static class Placeholders
 {
@@ -149,6 +156,10 @@ public static class Placeholders
             assets[name] = AudioClip.Create(name, (int)(seconds * rate), 1, rate, false);
         foreach (var name in new[] { "idle", "run", "circle", "prepareAttack", "attack", "recover" })
             assets[name] = Host.BlankClip(name, 1f);
+        // No states, just the parameters CharacterAnimation sets on the player.
+        Host.Resource("CharacterLocomotion", Host.Controller("CharacterLocomotion",
+            ("Speed", AnimatorControllerParameterType.Float), ("IsRunning", AnimatorControllerParameterType.Bool),
+            ("HasTorch", AnimatorControllerParameterType.Bool)));
         Host.Asset(() =>
         {
             foreach (var name in new[] { "Tree", "Bush", "Grass" }) assets[name] = new GameObject(name);

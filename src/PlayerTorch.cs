@@ -165,9 +165,9 @@ public class PlayerTorch : MonoBehaviour
             return;
         }
 
-        // With keepAtLeast 0.3: fuel 0.8 minus 0.7 stops at 0.3, while fuel already at 0.2 minus
-        // 0.1 goes to 0.1, so a drain never lifts the fuel.
-        Fuel = Fuel > keepAtLeast ? Mathf.Max(keepAtLeast, Fuel - amount) : Fuel - amount;
+        // With keepAtLeast 0.3: fuel 0.8 minus 0.7 stops at 0.3 and stays there on the next drain,
+        // while fuel already at 0.2 minus 0.1 goes to 0.1, so a drain never lifts the fuel.
+        Fuel = Fuel >= keepAtLeast ? Mathf.Max(keepAtLeast, Fuel - amount) : Fuel - amount;
         // Starts the flame shake that UpdateLight eases back to 0 over about two thirds of a
         // second.
         shake = 1f;

@@ -149,6 +149,9 @@ public class PlayerTests
         Assert.Equal(3f, light.transform.position.y - player.transform.position.y, 3);
         Assert.Equal(4f, light.intensity);
         Assert.Equal(12f, light.range);
+        // An inspector edit applies at once.
+        Inspector.Set("PlayerLight.range", "20");
+        Assert.Equal(20f, light.range);
 
         Inspector.Set(added, "flicker", true);
         var seen = new List<float>();
@@ -261,6 +264,9 @@ public class PlayerTests
         PlayerTorch.WardActive = true;
         Assert.Equal(Mathf.Lerp(3f, 10f, torch.Fuel), torch.WardRadius, 3);
         torch.Drain(0.7f, 0.3f);
+        Assert.Equal(0.3f, torch.Fuel, 4);
+        // At the floor it stays there.
+        torch.Drain(0.1f, 0.3f);
         Assert.Equal(0.3f, torch.Fuel, 4);
         Assert.Equal(5.1f, torch.WardRadius, 3);
         Assert.True(torch.WardStopsCharge);
@@ -420,19 +426,9 @@ public class PlayerTests
     public void CharacterAnimationFollowsSpeedRunningAndTheTorch()
     {
         Harness.Start(Scenes.Game);
-        // No controller assets exist here: declare the parameters a locomotion controller has,
-        // with Phase of another type, so it is skipped.
-        var controller = new RuntimeAnimatorController();
-        var declared = Harness.Get<List<AnimatorControllerParameter>>(controller, "parameters");
-        declared.Add(new AnimatorControllerParameter { name = "Speed", type = AnimatorControllerParameterType.Float });
-        declared.Add(new AnimatorControllerParameter { name = "IsRunning", type = AnimatorControllerParameterType.Bool });
-        declared.Add(new AnimatorControllerParameter { name = "HasTorch", type = AnimatorControllerParameterType.Bool });
-        declared.Add(new AnimatorControllerParameter { name = "Phase", type = AnimatorControllerParameterType.Float });
-        var model = new GameObject("Body");
-        model.transform.SetParent(Harness.Find<PlayerMovement>().transform, false);
-        var animator = model.AddComponent<Animator>();
-        animator.runtimeAnimatorController = controller;
-        animator.applyRootMotion = true;
+        // The player's body has no controller of its own: CharacterLocomotion comes from Resources.
+        var animator = Harness.Find<PlayerMovement>().GetComponentInChildren<Animator>();
+        Assert.Equal("CharacterLocomotion", animator.runtimeAnimatorController.name);
 
         Host.Press("e");
         Host.Hold("w");
@@ -441,8 +437,6 @@ public class PlayerTests
         Assert.Equal(8.5f, animator.GetFloat(Animator.StringToHash("Speed")), 1);
         Assert.True(animator.GetBool(Animator.StringToHash("IsRunning")));
         Assert.True(animator.GetBool(Animator.StringToHash("HasTorch")));
-        Assert.False(animator.applyRootMotion);
-        Assert.Equal(0f, animator.GetFloat(Animator.StringToHash("Phase")));
 
         Host.Release("leftShift");
         Host.Run(0.6f);

@@ -18,6 +18,7 @@ public class PursuerTests
         Harness.RunUntil(() => GameOverScreen.IsShown, 15f, "the pursuer catches the player");
         Assert.True(chaser.IsLunging);
         Assert.True(Distance(chaser) <= 1.2f);
+        Assert.Contains("playing once caught;", Host.Describe("GameFlow"));
         Host.Run(3f);
         Assert.True(Harness.Shows("ТЕБЯ ПОЙМАЛИ"));
         Assert.Equal(1, caught);

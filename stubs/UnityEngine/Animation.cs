@@ -162,6 +162,24 @@ namespace UnityEngine.Playables
                     if (p.isClip) p.time += dt * p.speed;
             }
         }
+
+        /// <summary>The clips the playing graphs feed into this Animator, each with its weight in the mix.</summary>
+        internal static List<(AnimationClip Clip, float Weight)> Playing(Animator target)
+        {
+            var found = new List<(AnimationClip, float)>();
+            foreach (var graph in live)
+                if (graph.playing)
+                    foreach (var output in graph.outputs)
+                        if (output.target == target) Collect(output.source, 1f, found);
+            return found;
+        }
+
+        private static void Collect(PlayableData node, float weight, List<(AnimationClip, float)> found)
+        {
+            if (node == null) return;
+            if (node.isClip) found.Add((node.clip, weight));
+            else for (int i = 0; i < node.inputs.Length; i++) Collect(node.inputs[i], weight * node.weights[i], found);
+        }
     }
 
     /// <summary>One node of a graph: a clip player or a mixer.</summary>

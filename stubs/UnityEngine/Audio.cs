@@ -63,8 +63,8 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public bool ignoreListenerPause { get; set; }
 
-        // Seconds left of each one-shot still sounding.
-        [NonSerialized] private readonly List<float> oneShotsLeft = new List<float>();
+        // Each one-shot still sounding, with its seconds left.
+        [NonSerialized] internal readonly List<(AudioClip Clip, float Left)> oneShots = new List<(AudioClip, float)>();
 
         public AudioSource() { live.Add(this); }
 
@@ -92,7 +92,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isPlaying => (playing && !paused) || (oneShotsLeft.Count > 0 && !paused);
+        public bool isPlaying => (playing && !paused) || (oneShots.Count > 0 && !paused);
 
         internal override void OnNativeAwake()
         {
@@ -116,14 +116,14 @@ namespace UnityEngine
 
         public void Pause()
         {
-            if (playing || oneShotsLeft.Count > 0) paused = true;
+            if (playing || oneShots.Count > 0) paused = true;
         }
 
         public void Stop()
         {
             playing = paused = false;
             playTime = 0f;
-            oneShotsLeft.Clear();
+            oneShots.Clear();
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale)
@@ -133,7 +133,7 @@ namespace UnityEngine
                 Debug.LogError("PlayOneShot was called with a null AudioClip.");
                 return;
             }
-            if (clip.length > 0f) oneShotsLeft.Add(clip.length);
+            if (clip.length > 0f) oneShots.Add((clip, clip.length));
         }
 
         private static void Step()
@@ -148,10 +148,10 @@ namespace UnityEngine
             if (AudioListener.pause && !ignoreListenerPause) return;
             float step = realSeconds * pitch;
 
-            for (int i = oneShotsLeft.Count - 1; i >= 0; i--)
+            for (int i = oneShots.Count - 1; i >= 0; i--)
             {
-                oneShotsLeft[i] -= Mathf.Abs(step);
-                if (oneShotsLeft[i] <= 0f) oneShotsLeft.RemoveAt(i);
+                oneShots[i] = (oneShots[i].Clip, oneShots[i].Left - Mathf.Abs(step));
+                if (oneShots[i].Left <= 0f) oneShots.RemoveAt(i);
             }
 
             if (!playing || sourceClip == null) return;

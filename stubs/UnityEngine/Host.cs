@@ -126,6 +126,18 @@ namespace UnityEngine
         /// <summary>A blank placeholder animation clip of that length.</summary>
         public static AnimationClip BlankClip(string name, float length) => AnimationClip.Blank(name, length);
 
+        /// <summary>An animator controller with no states, declaring these parameters.</summary>
+        public static RuntimeAnimatorController Controller(string name, params (string Name, AnimatorControllerParameterType Type)[] parameters)
+        {
+            var controller = new RuntimeAnimatorController { name = name };
+            foreach (var (parameter, type) in parameters)
+                controller.parameters.Add(new AnimatorControllerParameter { name = parameter, type = type });
+            return controller;
+        }
+
+        /// <summary>Puts a placeholder asset under Resources, where Resources.Load finds it by path.</summary>
+        public static void Resource(string path, Object asset) => Resources.assets[path] = asset;
+
         /// <summary>The scene's objects of that name, active or not.</summary>
         public static List<GameObject> Find(string name)
         {
@@ -168,10 +180,36 @@ namespace UnityEngine
                         catch { continue; }
                         text.Append(' ').Append(p.Name).Append('=').Append(Format(value)).Append(';');
                     }
+                    if (c is Animator animator) DescribeAnimation(text, animator);
+                    if (c is AudioSource source)
+                        foreach (var (clip, _) in source.oneShots) text.Append(" playing once ").Append(Format(clip)).Append(';');
+                    text.AppendLine();
+                }
+                // A model's Animator sits on a child (its body), so its animation is shown with the object.
+                foreach (var animator in go.GetComponentsInChildren<Animator>(true))
+                {
+                    if (animator.gameObject == go) continue;
+                    text.Append("  Animator on ").Append(animator.name).Append(':');
+                    DescribeAnimation(text, animator);
                     text.AppendLine();
                 }
             }
             return text.Length == 0 ? $"No object named '{name}'." : text.ToString().TrimEnd();
+        }
+
+        /// <summary>The parameter values, and each clip a playing graph feeds in with its weight, as the
+        /// editor's Animator and graph windows show them.</summary>
+        private static void DescribeAnimation(StringBuilder text, Animator animator)
+        {
+            foreach (var p in animator.parameters)
+            {
+                object value = p.type == AnimatorControllerParameterType.Float ? animator.GetFloat(p.nameHash)
+                    : p.type == AnimatorControllerParameterType.Int ? animator.ints.GetValueOrDefault(p.nameHash)
+                    : (object)animator.GetBool(p.nameHash);
+                text.Append(' ').Append(p.name).Append('=').Append(Format(value)).Append(';');
+            }
+            foreach (var (clip, weight) in Playables.GraphData.Playing(animator))
+                if (weight >= 0.0005f) text.Append(" playing ").Append(Format(clip)).Append(" x").Append(Format(weight)).Append(';');
         }
 
         private static string Format(object value)

@@ -345,11 +345,15 @@ namespace UnityEngine
     {
         private static readonly Dictionary<string, Shader> shaders = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, Font> fonts = new Dictionary<string, Font>();
+        // The placeholder assets the host puts under Resources (Host.Resource).
+        internal static readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
 
-        // Only the shaders under Resources exist here (copied beside the build); prefab and animator
-        // controller assets do not, so those loads give null, as Unity does without the asset.
+        // The shaders under Resources exist here (copied beside the build), and the placeholders the
+        // host adds; other prefab and animator controller loads give null, as Unity does without the
+        // asset.
         public static T Load<T>(string path) where T : Object
         {
+            if (path != null && assets.TryGetValue(path, out var asset) && asset is T placeholder) return placeholder;
             if (typeof(T) != typeof(Shader) || path == null) return null;
             lock (shaders)
             {
