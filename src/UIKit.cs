@@ -193,7 +193,7 @@ public static class UIKit
         slider.onValueChanged.AddListener(v =>
         {
             valueText.text = format(v);
-            onChanged?.Invoke(v);
+            onChanged.Invoke(v);
         });
         return slider;
     }
@@ -228,7 +228,7 @@ public static class UIKit
         toggle.targetGraphic = boxImage;
         toggle.graphic = checkImage;
         toggle.isOn = value;
-        toggle.onValueChanged.AddListener(v => onChanged?.Invoke(v));
+        toggle.onValueChanged.AddListener(v => onChanged.Invoke(v));
         return toggle;
     }
 

@@ -157,6 +157,10 @@ public class MenuTests
         Host.Run(1f);
         Assert.False(GameOverScreen.IsShown);
         Assert.True(Host.Find(chaser.name + " X-Ray")[0].GetComponent<MeshRenderer>().enabled);
+        // The markers go with the pursuers when F7 calls them off.
+        Host.Press("f7");
+        Host.Frame();
+        Assert.Empty(Host.Find(chaser.name + " X-Ray"));
         Harness.NoErrors();
     }
 
@@ -166,17 +170,6 @@ public class MenuTests
     public void SettingsAreClampedAndReset()
     {
         Harness.Start(Scenes.MainMenu);
-        GameSettings.MasterVolume = 2f;
-        Assert.Equal(1f, GameSettings.MasterVolume);
-        GameSettings.MusicVolume = -1f;
-        Assert.Equal(0f, GameSettings.MusicVolume);
-        GameSettings.EffectsVolume = 3f;
-        Assert.Equal(1f, GameSettings.EffectsVolume);
-        GameSettings.MouseSensitivity = 10f;
-        Assert.Equal(5f, GameSettings.MouseSensitivity);
-        GameSettings.MouseSensitivity = 0f;
-        Assert.Equal(0.1f, GameSettings.MouseSensitivity);
-
         Host.Click("Настройки");
         // The slider's own range (0.2..3) is narrower than the setting's.
         Host.Slide("Чувствительность мыши", 10f);

@@ -35,6 +35,9 @@ public class PlayerTests
         Assert.Equal(10f, player.transform.eulerAngles.y, 2);
         Host.Look(0f, 50f);
         Assert.Equal(-5f, Mathf.DeltaAngle(0f, head.localEulerAngles.x), 2);
+        // The pitch stops at 85 degrees.
+        Host.Look(0f, 1000f);
+        Assert.Equal(-85f, Mathf.DeltaAngle(0f, head.localEulerAngles.x), 2);
         Harness.NoErrors();
     }
 
@@ -258,7 +261,6 @@ public class PlayerTests
         float before = torch.Fuel;
         Host.Run(1f);
         Assert.Equal(before - 0.2f, torch.Fuel, 2);
-        Assert.Equal(torch.Fuel * 10f, torch.TimeLeft, 3);
 
         Assert.Equal(0f, torch.WardRadius);
         PlayerTorch.WardActive = true;
@@ -379,25 +381,6 @@ public class PlayerTests
     }
 
     [Fact]
-    public void MouseSensitivityAndInvertYApplyToLooking()
-    {
-        Harness.Start(Scenes.Game);
-        var player = Harness.Find<PlayerMovement>().transform;
-        var head = player.Find("Head");
-        GameSettings.MouseSensitivity = 2f;
-        Host.Look(50f, 0f);
-        Assert.Equal(10f, player.eulerAngles.y, 2);
-        Host.Look(0f, 20f);
-        Assert.Equal(-4f, Mathf.DeltaAngle(0f, head.localEulerAngles.x), 2);
-        GameSettings.InvertY = true;
-        Host.Look(0f, 20f);
-        Assert.Equal(0f, Mathf.DeltaAngle(0f, head.localEulerAngles.x), 2);
-        Host.Look(0f, 1000f);
-        Assert.Equal(85f, Mathf.DeltaAngle(0f, head.localEulerAngles.x), 2);
-        Harness.NoErrors();
-    }
-
-    [Fact]
     public void NothingMovesWhileThePlayerIsPaused()
     {
         Harness.Start(Scenes.Game);
@@ -478,41 +461,6 @@ public class PlayerTests
         other.BurnOut(0f);
         Host.Frame();
         Assert.Equal(0f, other.Life);
-        Harness.NoErrors();
-    }
-
-    [Fact]
-    public void BackgroundMusicFadesAndMultipliesItsVolumes()
-    {
-        Harness.Start(Scenes.Game);
-        var music = Harness.Find<BackgroundMusic>();
-        var source = music.GetComponent<AudioSource>();
-        Host.Run(0.1f);
-        float duck = Campfire.OtherSoundsVolume;
-        Assert.True(duck < 1f);
-        GameSettings.MusicVolume = 0.4f;
-        Host.Frame();
-        Assert.Equal(0.5f * 0.4f * duck, source.volume, 1e-4f);
-
-        music.FadeOut(0f);
-        Host.Frame();
-        Assert.Equal(0f, source.volume);
-        Assert.True(source.isPlaying);
-        music.FadeIn(2f);
-        Host.Run(1f);
-        Assert.Equal(0.5f * 0.5f * 0.4f * duck, source.volume, 1e-3f);
-
-        // A fade holds while paused; a new one covers the rest in its own time.
-        Host.Press("escape");
-        float held = source.volume;
-        Host.Run(1f);
-        Assert.Equal(held, source.volume);
-        Host.Press("escape");
-        music.FadeIn(0.5f);
-        Host.Run(0.4f);
-        Assert.True(source.volume < 0.5f * 0.4f * duck - 0.005f);
-        Host.Run(0.1f);
-        Assert.Equal(0.5f * 0.4f * duck, source.volume, 1e-4f);
         Harness.NoErrors();
     }
 

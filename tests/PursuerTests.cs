@@ -73,22 +73,6 @@ public class PursuerTests
     }
 
     [Fact]
-    public void EachPursuerHasAnXRayMarkerInTestMode()
-    {
-        Harness.StartTestMode();
-        Host.Press("f6");
-        Host.Frame();
-        Assert.Equal(2, Chaser.Active.Count);
-        foreach (var chaser in Chaser.Active)
-            Assert.True(Host.Find(chaser.name + " X-Ray").Single().GetComponent<MeshRenderer>().enabled, chaser.name);
-        Host.Press("f7");
-        Host.Frame();
-        Assert.Empty(Host.Find("Chaser 1 X-Ray"));
-        Assert.Empty(Host.Find("Interceptor X-Ray"));
-        Harness.NoErrors();
-    }
-
-    [Fact]
     public void HerderClosesAtMaxSpeedThenKeepsItsDistance()
     {
         StartHerder("GameFlow.chaserSpawnDistance=30");

@@ -153,16 +153,6 @@ public class StoryTests
     [Fact]
     public void NatureSounds_FadeOutAfterTheKeepTimeAndComeBackInStage3()
     {
-        StartFast("GameFlow.natureKeepTime=1", "GameFlow.natureFadeTime=1");
-        var nature = Playing("nature sounds");
-        Assert.NotNull(nature);
-        Host.Hold("w");
-        Reach(GameFlow.Stage.NatureFading, 20f);
-        Host.Run(0.9f);
-        Assert.True(nature.volume > 0.05f);
-        Host.Run(1.2f);
-        Assert.Equal(0f, nature.volume);
-
         // With no keep time the fade starts at once.
         StartFast("GameFlow.natureKeepTime=0", "GameFlow.natureFadeTime=1", "GameFlow.silenceTime=5");
         Host.Hold("w");

@@ -13,10 +13,7 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         // t is clamped to 0..1.
         public static Color Lerp(Color a, Color b, float t)
@@ -73,95 +70,20 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    // Blends linearly between keys; before the first key / after the last, that key's value. New: opaque white.
+    // Keeps no keys: nothing draws or samples a gradient here.
     public class Gradient
     {
-        private GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        private GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = (GradientColorKey[])(colorKeys ?? Array.Empty<GradientColorKey>()).Clone();
-            this.alphaKeys = (GradientAlphaKey[])(alphaKeys ?? Array.Empty<GradientAlphaKey>()).Clone();
-            Array.Sort(this.colorKeys, (p, q) => p.time.CompareTo(q.time));
-            Array.Sort(this.alphaKeys, (p, q) => p.time.CompareTo(q.time));
-        }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            int n = colorKeys.Length;
-            if (n > 0)
-            {
-                if (time <= colorKeys[0].time) c = colorKeys[0].color;
-                else if (time >= colorKeys[n - 1].time) c = colorKeys[n - 1].color;
-                else
-                    for (int i = 1; i < n; i++)
-                        if (time <= colorKeys[i].time)
-                        {
-                            var k0 = colorKeys[i - 1]; var k1 = colorKeys[i];
-                            float span = k1.time - k0.time;
-                            c = Color.Lerp(k0.color, k1.color, span > 0f ? (time - k0.time) / span : 1f);
-                            break;
-                        }
-            }
-            float alpha = 1f;
-            int m = alphaKeys.Length;
-            if (m > 0)
-            {
-                if (time <= alphaKeys[0].time) alpha = alphaKeys[0].alpha;
-                else if (time >= alphaKeys[m - 1].time) alpha = alphaKeys[m - 1].alpha;
-                else
-                    for (int i = 1; i < m; i++)
-                        if (time <= alphaKeys[i].time)
-                        {
-                            var k0 = alphaKeys[i - 1]; var k1 = alphaKeys[i];
-                            float span = k1.time - k0.time;
-                            alpha = Mathf.Lerp(k0.alpha, k1.alpha, span > 0f ? (time - k0.time) / span : 1f);
-                            break;
-                        }
-            }
-            c.a = alpha;
-            return c;
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public struct Keyframe
     {
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
-
-        public float time { get; set; }
-        public float value { get; set; }
+        public Keyframe(float time, float value) { }
     }
 
+    // Keeps no keys: nothing samples a curve here.
     public class AnimationCurve
     {
-        private readonly Keyframe[] keys;
-
-        public AnimationCurve(params Keyframe[] keys)
-        {
-            this.keys = (Keyframe[])(keys ?? Array.Empty<Keyframe>()).Clone();
-            Array.Sort(this.keys, (p, q) => p.time.CompareTo(q.time));
-        }
-
-        // Keyframe(time, value) has flat (zero) tangents, so each segment eases in and out (cubic Hermite);
-        // outside the keys the curve holds the end values; no keys gives 0.
-        public float Evaluate(float time)
-        {
-            int n = keys.Length;
-            if (n == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            if (time >= keys[n - 1].time) return keys[n - 1].value;
-            for (int i = 1; i < n; i++)
-            {
-                if (time > keys[i].time) continue;
-                Keyframe k0 = keys[i - 1], k1 = keys[i];
-                float span = k1.time - k0.time;
-                if (span <= 0f) return k1.value;
-                float s = (time - k0.time) / span;
-                return k0.value + (k1.value - k0.value) * (s * s * (3f - 2f * s));
-            }
-            return keys[n - 1].value;
-        }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 }

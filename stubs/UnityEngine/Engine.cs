@@ -298,11 +298,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutine(Coroutine co)
-        {
-            if (co != null) co.done = true;
-        }
-
         internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (var co in coroutines) if (co.owner == (object)owner) co.done = true;
@@ -476,7 +471,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var clone = new GameObject(source.name) { tag = source.tag, layer = source.layer };
+            var clone = new GameObject(source.name) { tag = source.tag };
             clone.active = source.active;
             map[source] = clone;
             if (source.tr is RectTransform) ReplaceTransform(clone, new RectTransform());

@@ -62,7 +62,6 @@ namespace UnityEngine
         [NonSerialized] internal bool isAsset;
 
         public string tag { get; set; } = "Untagged";
-        public int layer { get; set; }
 
         public GameObject() : this("New Game Object") { }
 
@@ -202,7 +201,6 @@ namespace UnityEngine
         public bool didStart => started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
     }
 
     /// <summary>Position, rotation and scale, composed through the hierarchy.</summary>

@@ -138,20 +138,13 @@ namespace UnityEngine
             public MinMaxCurve strength { get => ps.noiseStrength; set => ps.noiseStrength = value; }
         }
 
-        /// <summary>A constant, a random value between two constants, or a curve times a multiplier.</summary>
+        /// <summary>A constant, a random value between two constants, or a curve times a multiplier;
+        /// not kept, as nothing emits particles here.</summary>
         public struct MinMaxCurve
         {
-            // constant and constantMax are one value, as a single constant is the upper bound.
-            private float min, max;
-            internal float curveMultiplier;
-            internal AnimationCurve curve;
-
-            public MinMaxCurve(float constant) : this() { max = constant; }
-            public MinMaxCurve(float min, float max) : this() { this.min = min; this.max = max; }
-            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { curveMultiplier = multiplier; this.curve = curve; }
-
-            public float constant { get => max; set => max = value; }
-            public float constantMax { get => max; set => max = value; }
+            public MinMaxCurve(float constant) { }
+            public MinMaxCurve(float min, float max) { }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) { }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }

@@ -25,7 +25,6 @@ namespace UnityEngine
 
         public Vector3 linearVelocity { get; set; }
         public bool freezeRotation { get; set; }
-        public bool isKinematic { get; set; }
 
         private static void Step()
         {
@@ -35,7 +34,7 @@ namespace UnityEngine
                 var body = bodies[i];
                 if (body.destroyed) continue;
                 bodies[w++] = body;
-                if (body.isKinematic || body.go == null || !body.go.activeInHierarchy) continue;
+                if (body.go == null || !body.go.activeInHierarchy) continue;
                 var v = body.linearVelocity;
                 if (v.x != 0f || v.y != 0f || v.z != 0f) body.go.tr.position += v * FixedStep;
             }
@@ -50,7 +49,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
     }
 
@@ -64,7 +62,6 @@ namespace UnityEngine
         public Collider() { all.Add(this); }
 
         public bool enabled { get => isEnabled; set => isEnabled = value; }
-        public bool isTrigger { get; set; }
 
         // Empty while the collider is disabled or its object inactive, as in Unity.
         public Bounds bounds => isEnabled && go != null && go.activeInHierarchy ? WorldBounds() : default;
@@ -72,7 +69,7 @@ namespace UnityEngine
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
         internal virtual bool HasShape => true;
 
-        // This collider only, whatever its layer or trigger flag.
+        // This collider only.
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -102,10 +99,10 @@ namespace UnityEngine
             return all;
         }
 
-        internal bool Usable(int layerMask, QueryTriggerInteraction triggers)
+        // No collider is a trigger or on another layer here, so every mask and trigger setting takes it.
+        internal bool Usable()
         {
-            if (!isEnabled || ReferenceEquals(go, null) || (triggers == QueryTriggerInteraction.Ignore && isTrigger)) return false;
-            if (((layerMask >> go.layer) & 1) == 0) return false;
+            if (!isEnabled || ReferenceEquals(go, null)) return false;
             return go.activeInHierarchy && HasShape;
         }
 
@@ -335,9 +332,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-        public const int AllLayers = ~0;
-
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
@@ -346,7 +340,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
-                if (!c.Usable(DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal)) continue;
+                if (!c.Usable()) continue;
                 if (!c.Intersect(ray, maxDistance, out var hit)) continue;
                 if (!found || hit.distance < hitInfo.distance) hitInfo = hit;
                 found = true;
@@ -364,7 +358,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
-                if (c.Usable(layerMask, queryTriggerInteraction) && c.Intersect(ray, maxDistance, out var hit)) hits.Add(hit);
+                if (c.Usable() && c.Intersect(ray, maxDistance, out var hit)) hits.Add(hit);
             }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits.ToArray();
@@ -379,7 +373,7 @@ namespace UnityEngine
             for (int i = 0; i < all.Count; i++)
             {
                 var c = all[i];
-                if (!c.Usable(AllLayers, QueryTriggerInteraction.UseGlobal)) continue;
+                if (!c.Usable()) continue;
                 var b = c.WorldBounds();
                 Vector3 lo = b.min, hi = b.max;
                 float dx = Math.Max(Math.Max(lo.x - position.x, 0f), position.x - hi.x);

@@ -320,7 +320,6 @@ namespace UnityEngine
         public static Color fogColor { get; set; }
         public static float fogDensity { get; set; }
         public static FogMode fogMode { get; set; }
-        public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; }
         public static Color ambientLight { get; set; }
         public static AmbientMode ambientMode { get; set; }
@@ -333,7 +332,6 @@ namespace UnityEngine
             fogColor = new Color(0.5f, 0.5f, 0.5f, 1f);
             fogDensity = 0.01f;
             fogMode = FogMode.ExponentialSquared;
-            fogStartDistance = 0f;
             fogEndDistance = 300f;
             ambientLight = new Color(0.212f, 0.227f, 0.259f, 1f);
             ambientMode = AmbientMode.Skybox;
