@@ -25,7 +25,7 @@ namespace UnityEngine
 
     public class RuntimeAnimatorController : Object
     {
-        // What the controller declares; there are no controller assets here, so normally empty.
+        // What the controller declares: only the placeholders the host makes (Host.Controller) declare any.
         [NonSerialized] internal readonly List<AnimatorControllerParameter> parameters = new List<AnimatorControllerParameter>();
     }
 

@@ -208,6 +208,7 @@ namespace UnityEngine
                     : (object)animator.GetBool(p.nameHash);
                 text.Append(' ').Append(p.name).Append('=').Append(Format(value)).Append(';');
             }
+            // A blend only nears 0, so the clips whose weight would print as 0 are left out.
             foreach (var (clip, weight) in Playables.GraphData.Playing(animator))
                 if (weight >= 0.0005f) text.Append(" playing ").Append(Format(clip)).Append(" x").Append(Format(weight)).Append(';');
         }

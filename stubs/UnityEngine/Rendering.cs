@@ -351,8 +351,9 @@ namespace UnityEngine
         // asset.
         public static T Load<T>(string path) where T : Object
         {
-            if (path != null && assets.TryGetValue(path, out var asset) && asset is T placeholder) return placeholder;
-            if (typeof(T) != typeof(Shader) || path == null) return null;
+            if (path == null) return null;
+            if (assets.TryGetValue(path, out var asset) && asset is T placeholder) return placeholder;
+            if (typeof(T) != typeof(Shader)) return null;
             lock (shaders)
             {
                 if (shaders.TryGetValue(path, out var cached) && cached != null) return (T)(Object)cached;
