@@ -48,7 +48,7 @@ public class PauseMenu : MonoBehaviour
         if (!IsPaused)
         {
             // don't stack onto another full-screen overlay
-            if (GameOverScreen.IsShown) return;
+            if (GameOverScreen.IsShown || EndingScreen.IsShown) return;
             if (note != null && note.IsReading) return;
             Pause();
         }

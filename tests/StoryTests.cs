@@ -100,6 +100,8 @@ public class StoryTests
         Assert.Empty(Host.Components(typeof(Chaser))); // burnt away by the light wave
         Assert.True(Harness.Shows("ТЫ ДОЖИЛ ДО РАССВЕТА"));
         Assert.True(Harness.Shows("Ночь длилась 0:"));
+        Host.Press("escape");
+        Assert.False(Harness.Shows("Пауза")); // no pause menu beneath the ending
         Assert.True(Host.Click("В главное меню"));
         Assert.Equal(Scenes.MainMenu, Host.ActiveScene);
         Assert.Equal(1f, Time.timeScale);
