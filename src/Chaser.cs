@@ -346,6 +346,11 @@ public class Chaser : MonoBehaviour
         if (xRay == null)
         {
             CreateXRay();
+            // Without the shader no marker is made (and the X-ray is switched off).
+            if (xRay == null)
+            {
+                return;
+            }
         }
         // The marker sits about 1.1 units above the ground point. heightOffset is subtracted
         // because the transform is already raised by it.

@@ -1042,6 +1042,9 @@ public class GameFlow : MonoBehaviour
         // is back to hunting.
         bool allLit = firepitsLit >= stage4Firepits;
         SetStage(allLit ? Stage.FinaleRun : Stage.Stage4);
+        // Pursuers still alive outside the pit hunt on, so the music faded at the lighting comes
+        // back; with none left, the respawn after the grace delay starts it.
+        if (chasers.Exists(c => c != null)) StartChaseMusic();
     }
 
     private void PlacePyre(float distance)
